@@ -1,0 +1,120 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using DialogueSystem.Runtime.Core;
+using DialogueSystem.Runtime.Core.Dialogue;
+using DialogueSystem.Runtime.Core.Providers;
+using DialogueSystem.Runtime.Core.UI;
+using DialogueSystem.Runtime.Data;
+using DialogueSystem.Runtime.Importers;
+using DialogueSystem.Runtime.Importers.Credentials;
+using Newtonsoft.Json;
+using UnityEngine;
+
+namespace DialogueSystem.Runtime.Sample
+{
+    /// <summary>
+    /// Sample scene driver: imports the sheet into the temporary cache, loads one dialogue and
+    /// plays it.
+    /// </summary>
+    public class DialogueSystemTester : MonoBehaviour
+    {
+        [SerializeField] private ExampleDialogueAudioHandler _dialogueAudioHandler;
+        [SerializeField] private DialoguePanel _dialoguePanel;
+        [SerializeField] private ScriptableGoogleSheetCredential _credential;
+
+        private Loader _loader;
+        private DialogueManager _dialogueManager;
+        
+        private static string _dialogueDataPath;
+        private static string _languagesPath;
+
+        /// <summary>
+        /// Without a credential the loader stays null, which makes Start exit early.
+        /// </summary>
+        private void Awake() {
+            if (_credential == null) {
+                Debug.LogError("Please provide credential, to DialogueSystemTester component in scene");
+                return;
+            }
+            
+            _dialogueDataPath = Path.Combine(Application.temporaryCachePath, "Dialogues");
+            _languagesPath = Path.Combine(Application.temporaryCachePath, "Languages");
+            
+            // The import is started but not awaited, so the JSON read below may run before any
+            // import output exists.
+            LoadTestCalls();
+            
+            // Throws if en-US.json is absent; the processor's SaveTranslations writes .csv files,
+            // not this JSON.
+            var dialogueTextProvider = new ExampleDialogueTextProvider(
+                JsonConvert.DeserializeObject<Dictionary<string, string>>(
+                    File.ReadAllText(Path.Combine(_languagesPath, "en-US.json"))));
+            _loader = new Loader(dialogueTextProvider, _dialogueAudioHandler);
+
+            _dialogueManager = new DialogueManager(_dialoguePanel);
+            _dialogueManager.OnLinePlayed += OnLinePlayer;
+        }
+
+        private IEnumerator Start()
+        {
+            if(_loader == null)
+                yield break;
+            
+            Loader.Result result = new Loader.Result();
+            // The id must match the file name the processor wrote, since CreateSubfolders is false
+            // and IdPrefix is empty.
+            yield return _loader.Load<GenericDialogueElement>(_dialogueDataPath, "c_sm_serial1", result);
+            
+            _dialogueManager.Play(result.Dialogue);
+        }
+        
+        private void LoadTestCalls()
+        {
+            var serialImporter = new CallSheetProcessor
+            {
+                ImportPath = _dialogueDataPath,
+                TextImportPath = _languagesPath,
+
+                RootElement = "element",
+                NestingElements = new[] { "dialog" },
+                CreateSubfolders = false,
+                TextMergeFilePrefix = string.Empty,
+            };
+            
+            // Only the sheet titled "Example" is handed to ProcessSheet; other tabs are skipped
+            // before their values are fetched.
+            var serialSheet = new GoogleSheet.Importer("YOUR_SPREADSHEET_ID", _credential, serialImporter.ProcessSheet)
+            {
+                SheetFilter = d => d.title == "Example",
+            }.DoImport(false);
+            
+            WrapErrors(serialSheet);
+        }
+        
+        /// <summary>
+        /// async void surfaces an exception from the task on the synchronization context instead of
+        /// losing it silently.
+        /// </summary>
+        public static async void WrapErrors(Task task)
+        {
+            await task;
+        }
+
+        private void OnLinePlayer(DialogueLine dialogueLine)
+        {
+            // Reset speed back to normal
+            _dialogueManager.SetSpeedMultiplier(1f);
+        }
+
+        /// <summary>
+        /// Any speed set here lasts only until the next line plays, when OnLinePlayer puts it back
+        /// to 1.
+        /// </summary>
+        public void SetSpeedMultiplier(float multiplier)
+        {
+            _dialogueManager.SetSpeedMultiplier(multiplier);
+        }
+    }
+}
