@@ -1,6 +1,4 @@
 using CallSystem.Runtime.Audio;
-using CallSystem.Runtime.Audio.JsonAudioHandler;
-using DialogueSystem.Runtime.Core.Memory;
 using DialogueSystem.Runtime.Core.Text.Patterns;
 using DialogueSystem.Runtime.Core.UI;
 using DialogueSystem.Runtime.Expressions;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using DialogueSystem.Runtime.Core;
-using DialogueSystem.Runtime.Core.Dialogue;
+using static DialogueSystem.Runtime.Core.Dialogue;
 using DialogueSystem.Runtime.Core.Providers;
 using DialogueSystem.Runtime.Core.UI;
 using DialogueSystem.Runtime.Data;

@@ -1,5 +1,4 @@
 using CallSystem.Runtime.DialogueSystem.UI;
-using DialogueSystem.Runtime.Core.Memory;
 using DialogueSystem.Runtime.Core.Text;
 using DialogueSystem.Runtime.Core.UI.Text;
 using System;
@@ -121,7 +120,7 @@ namespace DialogueSystem.Runtime.Core.UI
         {
             var parsedText = line.GetTextWithDash();
             // The colour check stops a line from being wrapped in the player colour twice.
-            if (line.Speaker == SpeakerType.Player && parsedText.Contains(_playerTextColor) == false)
+            if (line.Speaker == SpeakerType.Operator && parsedText.Contains(_playerTextColor) == false)
             {
                 parsedText = "<color=#" + _playerTextColor + ">" + parsedText + "</color>";
             }
