@@ -22,12 +22,15 @@ namespace DialogueSystem.Runtime.Serializers
         };
 
         /// <summary>
-        /// fileName is not used here; the returned serializer has no unknown-node handlers
-        /// attached.
+        /// The returned serializer reports unknown nodes, elements and attributes through the
+        /// handlers below, naming fileName.
         /// </summary>
         public static XmlSerializer GetVerboseXmlParser(Type type, string fileName)
         {
             var serializer = new XmlSerializer(type);
+            serializer.UnknownNode += (sender, e) => HandleUnknownNode(sender, e, fileName);
+            serializer.UnknownElement += (sender, e) => HandleUnknownElement(sender, e, fileName);
+            serializer.UnknownAttribute += (sender, e) => HandleUnknownAttribute(sender, e, fileName);
             return serializer;
         }
 
