@@ -393,6 +393,7 @@ namespace DialogueSystem.Runtime.Importers
                 }
 
                 await TranslationCSVExporter.SerializeDictionaryToCsv(oldloc, mergeLocFilePath);
+                ExportJson(TextImportPath, locFilePrefix, oldloc.ToDictionary(p => p.Key, p => (object) p.Value));
             }
         }
 
