@@ -92,6 +92,13 @@ namespace DialogueSystem.Runtime.Core.UI.Text
 
             Print(texts[index], durations[index], true, (result) =>
             {
+                // An interrupted segment ends the line; the later segments are not printed.
+                if (result.PrintedSuccessfully == false)
+                {
+                    onComplete?.Invoke(result);
+                    return;
+                }
+
                 var nextIndex = index + 1;
                 index = nextIndex;
                 Print(nextIndex, texts, durations, onComplete);
