@@ -10,6 +10,8 @@ namespace DialogueSystem.Runtime.Importers
     public static class GoogleSheet
     {
         public static string VERSION = "v0.24";
+        public static string TOKEN_URL = "https://accounts.google.com/o/oauth2/token";
+        public static string SHEETS_URL = "https://sheets.googleapis.com/v4/spreadsheets/";
 
         /// <summary>
         /// Field names match the OAuth and Sheets JSON fields they are deserialized from.
@@ -102,7 +104,7 @@ namespace DialogueSystem.Runtime.Importers
 
                 ReportProgress(1, totalSteps, "Authentication");
                 TokenResponse tokenResponse;
-                using (var www = UnityWebRequest.Post("https://accounts.google.com/o/oauth2/token", form))
+                using (var www = UnityWebRequest.Post(TOKEN_URL, form))
                 {
                     tokenResponse = await GetJsonResponse<TokenResponse>(www);
 
@@ -115,7 +117,7 @@ namespace DialogueSystem.Runtime.Importers
 
                 ReportProgress(2, totalSteps, "Importing " + _sheetId);
 
-                var sheetReqUrl = "https://sheets.googleapis.com/v4/spreadsheets/" + _sheetId;
+                var sheetReqUrl = SHEETS_URL + _sheetId;
                 ShreedsheetResponse sheetResponse;
                 using (var www1 = UnityWebRequest.Get(sheetReqUrl))
                 {
@@ -142,7 +144,7 @@ namespace DialogueSystem.Runtime.Importers
 
                         // Reads at most columns A to AA and rows 1 to 10000; anything beyond is
                         // not imported.
-                        var sheetRangeReqUrl = "https://sheets.googleapis.com/v4/spreadsheets/" +
+                        var sheetRangeReqUrl = SHEETS_URL +
                                                _sheetId + "/values/'" + sheet.properties.title +
                                                "'!A1:AA10000";
 
