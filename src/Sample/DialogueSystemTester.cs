@@ -26,12 +26,13 @@ namespace DialogueSystem.Runtime.Sample
 
         private Loader _loader;
         private DialogueManager _dialogueManager;
+        private Task _importTask;
         
         private static string _dialogueDataPath;
         private static string _languagesPath;
 
         /// <summary>
-        /// Without a credential the loader stays null, which makes Start exit early.
+        /// Without a credential no import starts, which makes Start exit early.
         /// </summary>
         private void Awake() {
             if (_credential == null) {
@@ -42,25 +43,30 @@ namespace DialogueSystem.Runtime.Sample
             _dialogueDataPath = Path.Combine(Application.temporaryCachePath, "Dialogues");
             _languagesPath = Path.Combine(Application.temporaryCachePath, "Languages");
             
-            // The import is started but not awaited, so the JSON read below may run before any
-            // import output exists.
+            // The import runs in the background; Start waits for its task before reading its
+            // output.
             LoadTestCalls();
-            
-            // Throws if en-US.json is absent; the processor's SaveTranslations writes .csv files,
-            // not this JSON.
-            var dialogueTextProvider = new ExampleDialogueTextProvider(
-                JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                    File.ReadAllText(Path.Combine(_languagesPath, "en-US.json"))));
-            _loader = new Loader(dialogueTextProvider, _dialogueAudioHandler);
 
             _dialogueManager = new DialogueManager(_dialoguePanel);
+            _dialogueManager.SetAudioHandler(_dialogueAudioHandler);
+            _dialogueManager.UnblockSpeedChanging();
             _dialogueManager.OnLinePlayed += OnLinePlayer;
         }
 
         private IEnumerator Start()
         {
-            if(_loader == null)
+            if(_importTask == null)
                 yield break;
+
+            while (!_importTask.IsCompleted)
+                yield return null;
+
+            // Throws if en-US.json is absent; the processor's SaveTranslations writes it once the
+            // import is done.
+            var dialogueTextProvider = new ExampleDialogueTextProvider(
+                JsonConvert.DeserializeObject<Dictionary<string, string>>(
+                    File.ReadAllText(Path.Combine(_languagesPath, "en-US.json"))));
+            _loader = new Loader(dialogueTextProvider, _dialogueAudioHandler);
             
             Loader.Result result = new Loader.Result();
             // The id must match the file name the processor wrote, since CreateSubfolders is false
@@ -88,8 +94,10 @@ namespace DialogueSystem.Runtime.Sample
             var serialSheet = new GoogleSheet.Importer("YOUR_SPREADSHEET_ID", _credential, serialImporter.ProcessSheet)
             {
                 SheetFilter = d => d.title == "Example",
+                OnImportDone = serialImporter.SaveTranslations,
             }.DoImport(false);
             
+            _importTask = serialSheet;
             WrapErrors(serialSheet);
         }
         
