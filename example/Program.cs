@@ -44,6 +44,7 @@ namespace Example
                 }
 
                 var options = scene.ShownOptions();
+                Console.WriteLine("Answers (type a number, or speed <multiplier>):");
                 for (var i = 0; i < options.Length; i++)
                 {
                     Console.WriteLine($"  {i + 1}. {SampleScene.Label(options[i])}");
@@ -51,7 +52,7 @@ namespace Example
 
                 while (true)
                 {
-                    Console.Write("answer number, or speed <multiplier>> ");
+                    Console.Write("> ");
                     var input = Console.ReadLine();
                     if (input == null) return 0;
                     input = input.Trim();

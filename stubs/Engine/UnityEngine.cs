@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's core (namespace UnityEngine): objects, components, the life
 // cycle, coroutines and frames, logging, paths, maths and audio clips. No engine runs here; the
-// host builds the objects and calls EngineLoop.RunFrame. See stubs/README in the root README.
+// host builds the objects and calls EngineLoop.RunFrame. The README names it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
