@@ -64,7 +64,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
 
         /// <summary>
         /// Prints segments one after another with their own durations; the callback runs only after
-        /// the last one.
+        /// the last one, or with the result of a segment that was interrupted.
         /// </summary>
         public void PrintLine(string[] texts, float[] durations, Action<TextPrintResult> onComplete = null)
         {
