@@ -22,12 +22,10 @@ namespace Example
     {
         public const float FrameTime = 0.05f;
 
-        public GameObject Root;
         public DialoguePanel Panel;
         public TextMeshProUGUI Text;
         public Transform OptionsParent;
         public DialogueSystemTester Tester;
-        public ExampleDialogueAudioHandler AudioHandler;
 
         public DialogueManager Manager => (DialogueManager) Field(Tester, "_dialogueManager").GetValue(Tester);
 
@@ -41,10 +39,11 @@ namespace Example
         /// </summary>
         public static SampleScene Build(ScriptableGoogleSheetCredential credential, bool withTester = true)
         {
-            var scene = new SampleScene { Root = new GameObject("Scene") };
-            scene.Root.SetActive(false);
+            var scene = new SampleScene();
+            var root = new GameObject("Scene");
+            root.SetActive(false);
 
-            var panelObject = Child("DialoguePanel", scene.Root.transform, typeof(RectTransform));
+            var panelObject = Child("DialoguePanel", root.transform, typeof(RectTransform));
             scene.Panel = panelObject.AddComponent<DialoguePanel>();
             var scrollRect = panelObject.AddComponent<ScrollRect>();
             var printer = panelObject.AddComponent<TextPrinter>();
@@ -69,16 +68,16 @@ namespace Example
 
             if (withTester)
             {
-                var testerObject = Child("DialogueSystemTester", scene.Root.transform);
+                var testerObject = Child("DialogueSystemTester", root.transform);
                 testerObject.AddComponent<AudioSource>();
-                scene.AudioHandler = testerObject.AddComponent<ExampleDialogueAudioHandler>();
+                var audioHandler = testerObject.AddComponent<ExampleDialogueAudioHandler>();
                 scene.Tester = testerObject.AddComponent<DialogueSystemTester>();
-                Set(scene.Tester, "_dialogueAudioHandler", scene.AudioHandler);
+                Set(scene.Tester, "_dialogueAudioHandler", audioHandler);
                 Set(scene.Tester, "_dialoguePanel", scene.Panel);
                 Set(scene.Tester, "_credential", credential);
             }
 
-            scene.Root.SetActive(true);
+            root.SetActive(true);
             return scene;
         }
 
