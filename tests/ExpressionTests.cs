@@ -60,7 +60,7 @@ namespace DialogueSystem.Tests
             Assert.Equal(true, _runner.Run(_library, "$Score >= 7"));
             Assert.Equal(false, _runner.Run(_library, "$Score == 3"));
             Assert.Equal("big", _runner.Run(_library, "If($Score > 3, 'big', 'small')"));
-            Assert.Equal(9f, _runner.Run(_library, "10 - 3 - 2"));
+            Assert.Equal(6f, _runner.Run(_library, "10 - 3 - 2 + 1"));
             Assert.Equal(new List<string> { "x", "y" }, (List<string>) _runner.Run(_library, "L('x', 'y')"));
             Assert.InRange((float) _runner.Run(_library, "[2, 6]"), 2f, 6f);
             Assert.Contains(_runner.Run(_library, "[1:'left'|3:'right']"), new object[] { "left", "right" });

@@ -170,21 +170,18 @@ namespace DialogueSystem.Runtime.Expressions
         private IExpr AritExpr()
         {
             var left = Expr();
-            if (currentToken.Type == "(arit)") {
+            // Left-associative: a-b-c evaluates as (a-b)-c, so 10-3-2 gives 5.
+            while (currentToken.Type == "(arit)") {
                 var ar = currentToken.Value;
                 Next();
-                // Right recursion makes a-b-c evaluate as a-(b-c). For example 10-3-2 gives 9, not
-                // 5.
-                var right = AritExpr();
-                return new ArithmeticalOperator {
+                var right = Expr();
+                left = new ArithmeticalOperator {
                     operand1 = left,
                     operand2 = right,
                     type = ar
                 };
             }
-            else {
-                return left;
-            }
+            return left;
         }
 
         private IExpr Expr()

@@ -158,6 +158,7 @@ namespace DialogueSystem.Runtime.Expressions
                     funcName, mParams.Length, argList.Count));
             }
             for (int i = 0; i < argList.Count; i++) {
+                argList[i].verify(context);
                 var given = argList[i].getReturnType(context);
                 // Exact type equality is required. Numeric literals are float, so they match only
                 // float parameters.

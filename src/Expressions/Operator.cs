@@ -133,13 +133,16 @@ namespace DialogueSystem.Runtime.Expressions
                 return true;
             }
             if (val.GetType() == typeof(System.String) && toType == typeof(System.Boolean)) {
-                // bool.Parse throws on text other than "true" or "false", case-insensitive.
-                convertedType = bool.Parse((string) val);
-                return true;
+                // Only "true" or "false", case-insensitive, converts.
+                if (bool.TryParse((string) val, out var parsed)) {
+                    convertedType = parsed;
+                    return true;
+                }
             }
             if (toType.IsEnum && val.GetType() == typeof(System.String)) {
-                convertedType = Enum.Parse(toType, val.ToString());
-                return true;
+                if (Enum.TryParse(toType, val.ToString(), out convertedType)) {
+                    return true;
+                }
             }
             convertedType = val;
             return false;

@@ -18,8 +18,8 @@ namespace DialogueSystem.Runtime.Expressions
             if (f != null && t != null) {
                 return (f + UnityEngine.Random.value * (t - f));
             }
-            // Non-float bounds yield a boxed int 0, not a float, despite the declared return type.
-            return 0;
+            // Non-float bounds yield 0.
+            return 0f;
         }
 
         public Type getReturnType(object context)
