@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using DialogueSystem.Runtime.Importers;
 using Example;
 using Newtonsoft.Json;
@@ -108,6 +110,21 @@ namespace DialogueSystem.Tests
             using var log = new LogCapture();
             processor.ProcessSheet("sheet1", "Broken", new[] { new[] { "XMLelement", "id" }, new[] { "element", "c2" }, new[] { "/dialog" } });
             Assert.Contains("Import failed at line 2 in 'Broken'", log.Text);
+        }
+
+        [Fact]
+        public void ProcessSheetWritesWellFormedXmlFromOrdinaryCells()
+        {
+            Processor().ProcessSheet("sheet1", "Calls", new[]
+            {
+                new[] { "XMLelement", "id", "operator", "actionOnEnd", "text en-US", "text de-DE" }, new[] { "element", "c1" },
+                new[] { "dialog " }, new[] { "dialogOption", "1", "yes", "If($Score < 3, 'a', 'b')", "Tom & \"Jerry\"", "Tom und Jerry" },
+                new[] { "/dialog" }, new[] { "/element" },
+            });
+
+            var option = XDocument.Load(Path.Combine(_folder, "Dialogues", "c1.xml")).Descendants("dialogOption").Single();
+            Assert.Equal("If($Score < 3, 'a', 'b')", option.Attribute("actionOnEnd").Value);
+            Assert.Equal("Tom & \"Jerry\"", option.Attribute("texten").Value);
         }
 
         [Fact]

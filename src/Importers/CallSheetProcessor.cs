@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -79,14 +80,12 @@ namespace DialogueSystem.Runtime.Importers
             try
             {
                 var localizedTable = false;
-                header = values[0].Select(w => w.Trim()).ToArray();
+                var header = values[0].Select(w => w.Trim()).ToArray();
                 var xmlFields = Array.IndexOf(header, "XMLelement");
                 var idFields = Array.IndexOf(header, "id");
                 var operatorFields = Array.IndexOf(header, "operator");
                 var textFields = Array.IndexOf(header, "texten");
                 var imported = 0;
-
-                locFields = Enumerable.Range(0, header.Length).Where(i => header[i].StartsWith(LocTextPrefix)).ToArray();
 
                 if (xmlFields < 0)
                 {
@@ -99,6 +98,10 @@ namespace DialogueSystem.Runtime.Importers
                     Debug.LogWarningFormat("Sheet '{0}' has no 'id' header", sheetTitle);
                     return;
                 }
+
+                // A sheet skipped above leaves the previous sheet's header and key tables in place.
+                this.header = header;
+                locFields = Enumerable.Range(0, header.Length).Where(i => header[i].StartsWith(LocTextPrefix)).ToArray();
 
                 // A sheet with an operator column and no texten column counts as localized: its
                 // "text " columns are written as texten attributes.
@@ -202,6 +205,7 @@ namespace DialogueSystem.Runtime.Importers
                         {
                             currentXmlData.Append(new string(' ', nestingLevel * 2));
                             currentXmlData.Append("<" + currentElement + " ");
+                            var textenWritten = false;
 
                             for (var fieldIdx = 0; fieldIdx < Math.Min(header.Length, subValues.Length); fieldIdx++)
                             {
@@ -224,9 +228,12 @@ namespace DialogueSystem.Runtime.Importers
 
                                 if (locFields.Contains(fieldIdx))
                                 {
-                                    // Every localized column is written under the same attribute
-                                    // name, so two such columns give duplicate attributes.
+                                    // Only the first filled localized column is written, as the
+                                    // texten attribute.
+                                    if (textenWritten)
+                                        continue;
                                     columnName = "texten";
+                                    textenWritten = true;
                                 }
 
                                 // Only ids at root depth or one level below get IdPrefix.
@@ -235,8 +242,7 @@ namespace DialogueSystem.Runtime.Importers
                                     columnValue = IdPrefix + subValues[fieldIdx];
                                 }
 
-                                // Values are inserted as they are, without XML escaping.
-                                currentXmlData.AppendFormat("{0}=\"{1}\" ", columnName, columnValue);
+                                currentXmlData.AppendFormat("{0}=\"{1}\" ", columnName, SecurityElement.Escape(columnValue));
                             }
                         }
 
@@ -253,7 +259,7 @@ namespace DialogueSystem.Runtime.Importers
                             // stay in step with depth.
                             if (idFields >= subValues.Length || IsEmpty(subValues[idFields]))
                             {
-                                elementStack.Add(subValues[xmlFields]);
+                                elementStack.Add(currentElement);
                                 idStack.Add(subValues[xmlFields]);
                             }
                             else
@@ -269,7 +275,7 @@ namespace DialogueSystem.Runtime.Importers
                                     idValue = subValues[idFields];
                                 }
 
-                                elementStack.Add(subValues[xmlFields]);
+                                elementStack.Add(currentElement);
                                 idStack.Add(idValue);
                             }
 
@@ -306,8 +312,10 @@ namespace DialogueSystem.Runtime.Importers
                                 id = subValues[xmlFields];
                             }
 
+                            // A nesting row's own id is already on the id stack.
                             var idItems = idStack.ToList();
-                            idItems.Add(id);
+                            if (isClosingElement)
+                                idItems.Add(id);
                             var key = string.Join(".",
                                 idItems.Where(f => f != null).Select(FixKeyFormat).ToArray());
                             locKey[key] = subValues[fieldIndex];
@@ -383,10 +391,10 @@ namespace DialogueSystem.Runtime.Importers
                     if (oldloc == null)
                     {
                         Debug.LogWarningFormat("Could not read localization file at {0}", mergeLocFilePath);
+                        oldloc = new Dictionary<string, string>();
                     }
                 }
 
-                // If reading returned null, this indexer throws before anything is written.
                 foreach (var key in locKey.Keys)
                 {
                     oldloc[key] = locKey[key];

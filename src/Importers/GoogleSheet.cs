@@ -145,7 +145,7 @@ namespace DialogueSystem.Runtime.Importers
                         // Reads at most columns A to AA and rows 1 to 10000; anything beyond is
                         // not imported.
                         var sheetRangeReqUrl = SHEETS_URL +
-                                               _sheetId + "/values/'" + sheet.properties.title +
+                                               _sheetId + "/values/'" + Uri.EscapeDataString(sheet.properties.title) +
                                                "'!A1:AA10000";
 
                         using (var www2 = UnityWebRequest.Get(sheetRangeReqUrl))
