@@ -170,6 +170,23 @@ namespace DialogueSystem.Tests
         }
 
         [Fact]
+        public void APrinterReenabledMidPrintLetsTheNextPrintKeepItsDuration()
+        {
+            var printer = _scene.Panel.TextPrinter;
+            var completed = 0;
+            printer.Print("A first line to print", 2f);
+            TestKit.Frames(0.5f);
+            _scene.Panel.gameObject.SetActive(false);
+            _scene.Panel.gameObject.SetActive(true);
+
+            printer.Print("A second line", 2f, false, result => completed++);
+            TestKit.Frames(1.5f);
+            Assert.Equal(0, completed);
+            TestKit.Frames(0.6f);
+            Assert.Equal(1, completed);
+        }
+
+        [Fact]
         public void FillsTheCityPlatesAndOptionTexts()
         {
             var longText = new string('a', 90) + " " + new string('b', 20);

@@ -43,7 +43,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
         /// </summary>
         private void OnEnable()
         {
-            StartCoroutine(Print(_currentDuration));
+            _printingCoroutine = StartCoroutine(Print(_currentDuration));
         }
 
         public void Pause()
@@ -181,6 +181,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
             }
 
             _textMesh.ForceMeshUpdate();
+            _parsedText = _textMesh.GetParsedText();
             UpdateText(1);
 
             InvokeOnComplete(true, restText);
