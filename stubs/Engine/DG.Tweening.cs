@@ -1,7 +1,9 @@
 // Stand-in for the tween add-on (namespace DG.Tweening): a fade moves the colour's alpha to its end
-// value over the duration as frames pass, then calls its callback.
+// value over the duration as frames pass, then calls its callback; DOKill stops a target's fades.
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -49,11 +51,22 @@ namespace DG.Tweening
 
     public static class ShortcutExtensions
     {
+        private static readonly List<KeyValuePair<Graphic, Coroutine>> Fades = new List<KeyValuePair<Graphic, Coroutine>>();
+
         public static Tween DOFade(this Graphic target, float endValue, float duration)
         {
             var tween = new Tween();
-            EngineLoop.Start(tween.Fade(target, endValue, duration), null);
+            Fades.RemoveAll(fade => fade.Value.done);
+            Fades.Add(new KeyValuePair<Graphic, Coroutine>(target, EngineLoop.Start(tween.Fade(target, endValue, duration), null)));
             return tween;
+        }
+
+        /// <summary>
+        /// Stops the target's running fades where they are; their callbacks do not run.
+        /// </summary>
+        public static void DOKill(this Graphic target)
+        {
+            Fades.Where(fade => fade.Key == target).ToList().ForEach(fade => fade.Value.done = true);
         }
     }
 }

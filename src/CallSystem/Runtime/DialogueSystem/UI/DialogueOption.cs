@@ -84,17 +84,20 @@ namespace CallSystem.Runtime.DialogueSystem.UI
         }
 
         /// <summary>
-        /// Sets alpha to 0 at once, without a tween, and blocks clicks straight away.
+        /// Stops any fade-in, sets alpha to 0 at once, without a tween, and blocks clicks straight
+        /// away.
         /// </summary>
         public void Hide()
         {
             _clickable = false;
             foreach (var image in _images)
             {
+                image.DOKill();
                 var colorA = image.color;
                 colorA.a = 0;
                 image.color = colorA;
             }
+            _text.DOKill();
             var color = _text.color;
             color.a = 0;
             _text.color = color;
