@@ -3,14 +3,13 @@ using UnityEngine;
 namespace DialogueSystem.Runtime.Utilities
 {
     /// <summary>
-    /// Each method writes only when onlyDebug is false; with the default of true nothing reaches
-    /// the Unity console.
+    /// With onlyDebug, the default, a message is written only in a development build.
     /// </summary>
     public static class Logger
     {
         public static void Log(object message, bool onlyDebug = true)
         {
-            if (!onlyDebug)
+            if (!onlyDebug || Debug.isDebugBuild)
             {
                 Debug.Log(message);
             }
@@ -18,7 +17,7 @@ namespace DialogueSystem.Runtime.Utilities
 
         public static void LogError(object message, bool onlyDebug = true)
         {
-            if (!onlyDebug)
+            if (!onlyDebug || Debug.isDebugBuild)
             {
                 Debug.LogError(message);
             }
@@ -26,7 +25,7 @@ namespace DialogueSystem.Runtime.Utilities
 
         public static void LogWarning(object message, bool onlyDebug = true)
         {
-            if (!onlyDebug)
+            if (!onlyDebug || Debug.isDebugBuild)
             {
                 Debug.LogWarning(message);
             }

@@ -401,6 +401,15 @@ namespace UnityEngine
         public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
+        /// <summary>
+        /// A development build here is a stand-in built in the Debug configuration.
+        /// </summary>
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
+        public static bool isDebugBuild => false;
+#endif
+
         private static void Write(string mark, object message) => Console.Error.WriteLine(mark + message);
     }
 
