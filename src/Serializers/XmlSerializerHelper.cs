@@ -35,8 +35,8 @@ namespace DialogueSystem.Runtime.Serializers
         }
 
         /// <summary>
-        /// All three handlers log with onlyDebug set to true, so under the shown Logger they print
-        /// nothing.
+        /// All three handlers log with onlyDebug set to true, so they print only in a development
+        /// build.
         /// </summary>
         private static void HandleUnknownNode(object sender, XmlNodeEventArgs e, string fName)
         {
