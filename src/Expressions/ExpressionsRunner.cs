@@ -29,40 +29,40 @@ namespace DialogueSystem.Runtime.Expressions
         private bool hasMoreTokens;
         private Token currentToken;
 
-        static Regex r1 = new Regex(@"'[^']*'", RegexOptions.IgnoreCase);
-        static Regex r2 = new Regex(@"\s+", RegexOptions.IgnoreCase);
+        static Regex quotedTextRegex = new Regex(@"'[^']*'", RegexOptions.IgnoreCase);
+        static Regex whitespaceRegex = new Regex(@"\s+", RegexOptions.IgnoreCase);
         /// <summary>
         /// Identifiers may contain '&amp;' and '-', and may end in a numeric suffix in braces. The
-        /// quoted-text rule r1 is defined before this one.
+        /// quoted-text rule is defined before this one.
         /// </summary>
-        static Regex r3 = new Regex(@"[a-zA-Z_]+[a-zA-Z0-9_&\-]*({(\+|\-)?[0-9]?\.?[0-9]+})?", RegexOptions.IgnoreCase);
+        static Regex identifierRegex = new Regex(@"[a-zA-Z_]+[a-zA-Z0-9_&\-]*({(\+|\-)?[0-9]?\.?[0-9]+})?", RegexOptions.IgnoreCase);
         /// <summary>
         /// This pattern also matches a leading minus. How "a -1" splits depends on the lexer's
         /// definition order and matching rules.
         /// </summary>
-        static Regex r4 = new Regex(@"\-?[0-9]+(\.[0-9]+)?", RegexOptions.IgnoreCase);
-        static Regex r5 = new Regex(@"(<|>)=?", RegexOptions.IgnoreCase);
-        static Regex r6 = new Regex(@"==", RegexOptions.IgnoreCase);
+        static Regex numberRegex = new Regex(@"\-?[0-9]+(\.[0-9]+)?", RegexOptions.IgnoreCase);
+        static Regex comparisonRegex = new Regex(@"(<|>)=?", RegexOptions.IgnoreCase);
+        static Regex equalityRegex = new Regex(@"==", RegexOptions.IgnoreCase);
         /// <summary>
-        /// Matches "=", "+=" and "-=". The "==" rule r6 is added earlier, so equality is taken as a
+        /// Matches "=", "+=" and "-=". The "==" rule is added earlier, so equality is taken as a
         /// comparison.
         /// </summary>
-        static Regex r7 = new Regex(@"(\+|\-)?=", RegexOptions.IgnoreCase);
-        static Regex r8 = new Regex(@"(\+|\-)", RegexOptions.IgnoreCase);
-        static Regex r9 = new Regex(@"\[|\]|,|:|\||\.|;|{|}|\(|\)|\$", RegexOptions.IgnoreCase);
+        static Regex assignmentRegex = new Regex(@"(\+|\-)?=", RegexOptions.IgnoreCase);
+        static Regex arithmeticRegex = new Regex(@"(\+|\-)", RegexOptions.IgnoreCase);
+        static Regex separatorRegex = new Regex(@"\[|\]|,|:|\||\.|;|{|}|\(|\)|\$", RegexOptions.IgnoreCase);
 
         public ExpressionsRunner()
         {
             lexer = new Lexer.Lexer();
-            lexer.AddDefinition(new TokenDefinition("(tx)", r1));
-            lexer.AddDefinition(new TokenDefinition("(ws)", r2));
-            lexer.AddDefinition(new TokenDefinition("(tx)", r3));
-            lexer.AddDefinition(new TokenDefinition("(nr)", r4));
-            lexer.AddDefinition(new TokenDefinition("(log)", r5));
-            lexer.AddDefinition(new TokenDefinition("(log)", r6));
-            lexer.AddDefinition(new TokenDefinition("(op)", r7));
-            lexer.AddDefinition(new TokenDefinition("(arit)", r8));
-            lexer.AddDefinition(new TokenDefinition("(sep)", r9));
+            lexer.AddDefinition(new TokenDefinition("(tx)", quotedTextRegex));
+            lexer.AddDefinition(new TokenDefinition("(ws)", whitespaceRegex));
+            lexer.AddDefinition(new TokenDefinition("(tx)", identifierRegex));
+            lexer.AddDefinition(new TokenDefinition("(nr)", numberRegex));
+            lexer.AddDefinition(new TokenDefinition("(log)", comparisonRegex));
+            lexer.AddDefinition(new TokenDefinition("(log)", equalityRegex));
+            lexer.AddDefinition(new TokenDefinition("(op)", assignmentRegex));
+            lexer.AddDefinition(new TokenDefinition("(arit)", arithmeticRegex));
+            lexer.AddDefinition(new TokenDefinition("(sep)", separatorRegex));
 
             // These names, used as calls, build ListExpr and IfExpr nodes instead of reflective
             // calls.

@@ -70,9 +70,8 @@ namespace DialogueSystem.Runtime.Expressions
             ctx = null;
             method = null;
             // A single non-enumerable context is wrapped so it is searched like a list of one.
-            var cex = context as IEnumerable<object>;
-            if (cex == null) cex = justContext(context);
-            var list = cex; 
+            var list = context as IEnumerable<object>;
+            if (list == null) list = justContext(context);
 
             string funcName = name.props[0];
             foreach (var o in list) {

@@ -45,8 +45,7 @@ namespace DialogueSystem.Runtime.Expressions
         public Type getReturnType(object context)
         {
             //Pick the type on the first params, every other type will be validated by verify method in any case
-            var type = val[0].getReturnType(context);
-            return type;
+            return val[0].getReturnType(context);
         }
 
         public void verify(object context)

@@ -3,7 +3,7 @@ namespace DialogueSystem.Runtime.Expressions.Lexer
     public class Token
     {
         TokenPosition position;
-        string type, valueeeee;
+        string type, value;
         bool dirty = true;
         string toString;
 
@@ -36,11 +36,11 @@ namespace DialogueSystem.Runtime.Expressions.Lexer
 
         public string Value
         {
-            get => valueeeee;
+            get => value;
             set
             {
                 dirty = true;
-                valueeeee = value;
+                this.value = value;
             }
         }
 
