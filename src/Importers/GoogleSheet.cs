@@ -33,12 +33,12 @@ namespace DialogueSystem.Runtime.Importers
             public SheetProperties properties;
         }
 
-        private class ShreedsheetResponse
+        private class SpreadsheetResponse
         {
             public Sheet[] sheets;
         }
 
-        private class ShreedsheetRangeResponse
+        private class SpreadsheetRangeResponse
         {
             public string majorDimension;
             public string range;
@@ -118,13 +118,13 @@ namespace DialogueSystem.Runtime.Importers
                 ReportProgress(2, totalSteps, "Importing " + _sheetId);
 
                 var sheetReqUrl = SHEETS_URL + _sheetId;
-                ShreedsheetResponse sheetResponse;
+                SpreadsheetResponse sheetResponse;
                 using (var www1 = UnityWebRequest.Get(sheetReqUrl))
                 {
                     www1.SetRequestHeader("Content-Type", "application/json");
                     www1.SetRequestHeader("Authorization", "Bearer " + tokenResponse.access_token);
 
-                    sheetResponse = await GetJsonResponse<ShreedsheetResponse>(www1);
+                    sheetResponse = await GetJsonResponse<SpreadsheetResponse>(www1);
 
                     Debug.LogFormat("Sheet parsed - {0} sheets", sheetResponse.sheets.Length);
                 }
@@ -154,7 +154,7 @@ namespace DialogueSystem.Runtime.Importers
                             www2.SetRequestHeader("Authorization",
                                 "Bearer " + tokenResponse.access_token);
 
-                            var sheetData = await GetJsonResponse<ShreedsheetRangeResponse>(www2);
+                            var sheetData = await GetJsonResponse<SpreadsheetRangeResponse>(www2);
                             Debug.LogFormat("Sheet range '{0}' parsed", sheet.properties.title);
 
                             // Process the sheet values
