@@ -99,9 +99,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
                     return;
                 }
 
-                var nextIndex = index + 1;
-                index = nextIndex;
-                Print(nextIndex, texts, durations, onComplete);
+                Print(index + 1, texts, durations, onComplete);
             });
         }
 
@@ -237,11 +235,11 @@ namespace DialogueSystem.Runtime.Core.UI.Text
 
         private void UpdateText(float value)
         {
-            var currentParsedTextLenght = GetParsedTextLenght();
-            var currentRawTextLenght = GetParsedRawTextLenght();
+            var currentParsedTextLength = GetParsedTextLength();
+            var currentRawTextLength = GetRawTextLength();
 
-            var amountToPrintFloat = Mathf.Lerp(0f, currentParsedTextLenght, value);
-            var amountToPrintRawFloat = Mathf.Lerp(0f, currentRawTextLenght, value);
+            var amountToPrintFloat = Mathf.Lerp(0f, currentParsedTextLength, value);
+            var amountToPrintRawFloat = Mathf.Lerp(0f, currentRawTextLength, value);
 
             var amountToPrint = Mathf.FloorToInt(amountToPrintFloat);
             var amountToPrintRaw = Mathf.FloorToInt(amountToPrintRawFloat);
@@ -276,7 +274,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
                 {
                     // Scroll position is the share of lines revealed so far. For example, 3 of 6
                     // lines gives 0.5, so the vertical position is 0.5.
-                    normalizedPosition = (float) visibleLines / (float) lineCount;
+                    normalizedPosition = (float) visibleLines / lineCount;
                 }
             }
 
@@ -308,7 +306,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
             return count + 1;
         }
 
-        private int GetParsedTextLenght()
+        private int GetParsedTextLength()
         {
             if (_parsedText == null)
                 return 0;
@@ -316,7 +314,7 @@ namespace DialogueSystem.Runtime.Core.UI.Text
             return _parsedText.Length - _startIndex;
         }
 
-        private int GetParsedRawTextLenght()
+        private int GetRawTextLength()
         {
             return _textMesh.text.Length - _startIndexRaw;
         }
