@@ -311,8 +311,7 @@ namespace DialogueSystem.Runtime.Core
             public static T LoadDialogue<T>(string path, string id) where T : GenericDialogueElement
             {
                 var str = File.ReadAllText(Path.Combine(path, id + ".xml"));
-                var template = GenericElement.Deserialize<T>(str, id + ".xml");
-                return template;
+                return GenericElement.Deserialize<T>(str, id + ".xml");
             }
 
             public class Result

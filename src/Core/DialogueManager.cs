@@ -25,7 +25,7 @@ namespace DialogueSystem.Runtime.Core
         public IDialogueAudioHandler AudioHandler => _audioHandler;
         public string CityName { get; private set; }
 
-        public readonly DialogueSystem.Runtime.Core.UI.DialoguePanel DialoguePanel;
+        public readonly DialoguePanel DialoguePanel;
 
         private readonly ExpressionsRunner _expressionsRunner = new ExpressionsRunner();
         private readonly List<object> _functionsLibraries = new List<object>();
@@ -44,7 +44,7 @@ namespace DialogueSystem.Runtime.Core
         private int _autoCompleteMaxRemindersCount = 0;
         private int _maxRemindersCounter = 0;
 
-        public DialogueManager(DialogueSystem.Runtime.Core.UI.DialoguePanel dialoguePanel)
+        public DialogueManager(DialoguePanel dialoguePanel)
         {
             DialoguePanel = dialoguePanel;
             DialoguePanel.OnLineSelected += DialogueLineSelected;
@@ -254,7 +254,7 @@ namespace DialogueSystem.Runtime.Core
                 var answerIndex = -1;
                 for (var i = 0; i < _currentPlayingLine.Answers.Count; i++)
                 {
-                    if (_currentPlayingLine.Answers[i].ActionOnEnd == "End();")
+                    if (_currentPlayingLine.Answers[i].ActionOnEnd == Dialogue.EndAction)
                     {
                         answerIndex = i;
                         break;
@@ -383,8 +383,7 @@ namespace DialogueSystem.Runtime.Core
             if (line.Text.Contains(_cityPlaceholder) == false) return;
             if (string.IsNullOrEmpty(CityName)) return;
 
-            var cityName = CityName;
-            line.Text = line.Text.Replace(_cityPlaceholder, cityName);
+            line.Text = line.Text.Replace(_cityPlaceholder, CityName);
         }
     }
 }

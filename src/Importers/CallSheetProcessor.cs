@@ -424,9 +424,8 @@ namespace DialogueSystem.Runtime.Importers
 
         private void ExportJson(string exportPath, string fileName, Dictionary<string, object> jsonObj)
         {
-            var targetPath = exportPath;
-            var targetFile = targetPath + "/" + fileName + ".json";
-            if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
+            var targetFile = exportPath + "/" + fileName + ".json";
+            if (!Directory.Exists(exportPath)) Directory.CreateDirectory(exportPath);
 
             using (var sw = new StreamWriter(targetFile))
             {

@@ -48,22 +48,20 @@ namespace DialogueSystem.Runtime.Core.UI
         public void Show(DialogueLine dialogueLine, Action<DialogueLine> onShown,
             IEnumerable<DialogueLine> additionalAnswers, bool clearDialogOptions, float duration)
         {
-            var lineToPlay = dialogueLine;
-
-            var parsedText = ParseDialogueText(lineToPlay);
+            var parsedText = ParseDialogueText(dialogueLine);
             // The split is computed for reminder lines too but not used for them; reminders print
             // as one piece, with the timing marks left in the text.
             var (textToPrint, printDurations) = _timingParser.Split(parsedText, duration);
             // The record keeps the text without timing marks.
             _recordedDialogue.AppendLine(_timingParser.RemoveTimingPattern(parsedText));
 
-            if (lineToPlay.IsReminder)
+            if (dialogueLine.IsReminder)
             {
                 _textPrinter.PrintLine(parsedText, duration, (printResult) =>
                 {
                     // On interruption, the callback gets a copy of the line holding only the
                     // printed part of the text.
-                    var shownLine = lineToPlay;
+                    var shownLine = dialogueLine;
                     _textPrinter.SetSpeedMultiplier(1f);
                     if (printResult.PrintedSuccessfully == false)
                     {
@@ -76,7 +74,7 @@ namespace DialogueSystem.Runtime.Core.UI
             {
                 _textPrinter.PrintLine(textToPrint, printDurations, (printResult) =>
                 {
-                    var shownLine = lineToPlay;
+                    var shownLine = dialogueLine;
                     _textPrinter.SetSpeedMultiplier(1f);
                     if (printResult.PrintedSuccessfully == false)
                     {
@@ -98,7 +96,7 @@ namespace DialogueSystem.Runtime.Core.UI
             // no button.
             if (additionalAnswers != null)
             {
-                CreateDialogueOptions(lineToPlay, additionalAnswers);
+                CreateDialogueOptions(dialogueLine, additionalAnswers);
             }
         }
 

@@ -29,9 +29,9 @@ namespace DialogueSystem.Runtime.Core.Text.Patterns
             // Random.Range with ints excludes the upper bound. The 25-letter alphabet has no I, so
             // all letters can come up, and the number runs from 100 to 99999 with no leading
             // zeros.
-            return alphabet[Random.Range(0, 25)].ToString() +
-                   alphabet[Random.Range(0, 25)].ToString() +
-                   alphabet[Random.Range(0, 25)].ToString() +
+            return alphabet[Random.Range(0, alphabet.Length)].ToString() +
+                   alphabet[Random.Range(0, alphabet.Length)].ToString() +
+                   alphabet[Random.Range(0, alphabet.Length)].ToString() +
                    Random.Range(100, 100000).ToString();
         }
     }
