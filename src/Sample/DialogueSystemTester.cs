@@ -50,7 +50,7 @@ namespace DialogueSystem.Runtime.Sample
             _dialogueManager = new DialogueManager(_dialoguePanel);
             _dialogueManager.SetAudioHandler(_dialogueAudioHandler);
             _dialogueManager.UnblockSpeedChanging();
-            _dialogueManager.OnLinePlayed += OnLinePlayer;
+            _dialogueManager.OnLinePlayed += OnLinePlayed;
         }
 
         private IEnumerator Start()
@@ -110,14 +110,14 @@ namespace DialogueSystem.Runtime.Sample
             await task;
         }
 
-        private void OnLinePlayer(DialogueLine dialogueLine)
+        private void OnLinePlayed(DialogueLine dialogueLine)
         {
             // Reset speed back to normal
             _dialogueManager.SetSpeedMultiplier(1f);
         }
 
         /// <summary>
-        /// Any speed set here lasts only until the next line plays, when OnLinePlayer puts it back
+        /// Any speed set here lasts only until the next line plays, when OnLinePlayed puts it back
         /// to 1.
         /// </summary>
         public void SetSpeedMultiplier(float multiplier)
