@@ -17,7 +17,7 @@ namespace DialogueSystem.Tests
         public float Bump(float by) => Bumped += by;
     }
 
-    // J5: dialogue scripts.
+    // Dialogue scripts.
     public class ExpressionTests
     {
         private readonly ExpressionsRunner _runner = new ExpressionsRunner();

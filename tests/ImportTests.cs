@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DialogueSystem.Tests
 {
-    // J1 and J2: importing a spreadsheet and saving its translations.
+    // Importing a spreadsheet and saving its translations.
     public class ImportTests
     {
         private const string Calls = "XMLelement\tid\tspeaker\tdefault\tcomment\ttext en-US\ttext de-DE\n" +

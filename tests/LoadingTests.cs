@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DialogueSystem.Tests
 {
-    // J3: loading a dialogue.
+    // Loading a dialogue.
     public class LoadingTests
     {
         private const string TransmissionXml = @"<transmission id=""call"" texten=""ignored"" unknown=""x"">

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DialogueSystem.Tests
 {
-    // J4, J6, J7, J8: playing a dialogue on the sample scene's panel.
+    // Playing a dialogue on the sample scene's panel.
     public class PlayingTests
     {
         private readonly SampleScene _scene = SampleScene.BuildPanel();

@@ -17,7 +17,7 @@ using static DialogueSystem.Runtime.Core.SpeakerDialogueLineContainer;
 
 namespace DialogueSystem.Tests
 {
-    // J9 to J12: the mumble data, the sample's audio and text, directories and the sample scene.
+    // The mumble data, the sample's audio and text, directories and the sample scene.
     public class SampleTests
     {
         [Fact]
